@@ -73,6 +73,7 @@ internal static class Program
         var position = int.TryParse(query.GetValueOrDefault("pos", "0"), out var p) ? Math.Max(0, p) : 0;
         if (string.IsNullOrWhiteSpace(streamUrl)) return;
         if (streamUrl.TrimStart().StartsWith("-") || streamUrl.TrimStart().StartsWith("#")) return;
+        if (!Uri.TryCreate(streamUrl.Trim(), UriKind.Absolute, out var stream) || stream.Scheme is not ("http" or "https" or "rtsp" or "rtmp" or "rtp" or "udp")) return;
 
         var vlc = FindVlc();
         if (!string.IsNullOrWhiteSpace(vlc))
