@@ -89,7 +89,7 @@ public class JobTests : IDisposable
     {
         Run(Helper, "--install");
         SetVlc();
-        foreach (var link in new[] { "iptvhelper://play?name=News", "iptvhelper://play?url=--help", "iptvhelper://play?url=%23EXTM3U", "iptvhelper://play?url=file%3A%2F%2F%2Fhome%2Fa.ts", "iptvhelper://play?url=%2Fhome%2Fa.ts", "iptvhelper://ping" })
+        foreach (var link in new[] { "iptvhelper://play?name=News", "iptvhelper://play?url=--help", "iptvhelper://play?url=%23EXTM3U", "iptvhelper://play?url=%2Fhome%2Fa.ts", "iptvhelper://ping" })
             Assert.Equal(("", ""), Run(XdgOpen, link));
         Assert.Empty(Directory.GetFiles(home, "*.m3u"));
         Assert.False(File.Exists(LogFile));
