@@ -86,8 +86,7 @@ internal static class Program
             return;
         }
 
-        var playlist = WriteTempPlaylist(streamUrl, name, position);
-        Open(playlist);
+        Open(WriteTempPlaylist(streamUrl, name, position));
     }
 
     internal static Dictionary<string, string> ParseQuery(string query)
